@@ -242,10 +242,10 @@ internal sealed class ChartQueue {
     }
 
     /// <summary>
-    /// lastSync comes from checkpoint ticks, lastChart from updated_at in Unix seconds, so the two
+    /// Scan comes from checkpoint ticks, Import from updated_at in Unix seconds, so the two
     /// convert differently.
     /// </summary>
-    public (DateTime? lastSync, DateTime? lastChart, long pending, long conflicts) Status(string? scope) {
+    public (DateTime? Scan, DateTime? Import, long Pending, long Conflicts) Status(string? scope) {
         using SqliteConnection connection = Open();
         using SqliteCommand command = connection.CreateCommand();
         command.CommandText = """

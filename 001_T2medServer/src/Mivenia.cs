@@ -27,7 +27,7 @@ internal static class Mivenia
         return new CloudDevice(response.GetProperty("clientId").GetString()!, response.GetProperty("locationId").GetString()!, deviceId.GetString()!, deviceKey);
     }
 
-    public static async Task CheckAsync(CloudDevice device, CancellationToken token)
+    public static async Task CheckAsync(CloudDevice device, CancellationToken token = default)
         => await CallAsync("pvsT2medServerSession", new
         {
             clientId = device.ClientId,
