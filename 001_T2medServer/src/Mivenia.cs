@@ -7,11 +7,11 @@ internal static class Mivenia
 {
     /// <summary>
     /// Redirects are not followed, so a POST carrying the device key is only ever sent to this base
-    /// address.
+    /// address. MIVENIA_URL, when set, replaces it.
     /// </summary>
     private static readonly HttpClient Http = new(new SocketsHttpHandler { AllowAutoRedirect = false })
     {
-        BaseAddress = new Uri("https://europe-west3-meltera.cloudfunctions.net/"),
+        BaseAddress = new Uri(Environment.GetEnvironmentVariable("MIVENIA_URL") is { Length: > 0 } url ? url : "https://europe-west3-meltera.cloudfunctions.net/"),
         Timeout = TimeSpan.FromSeconds(45)
     };
 
@@ -19,7 +19,7 @@ internal static class Mivenia
     {
         // The previous device and location ids are passed so that pairing again can take over an
         // existing device registration.
-        var response = await CallAsync("pvsRedeemT2medServer", new { pairingCode = code, deviceKey, deviceId = previous?.ClientId, previousInstallationId = previous?.LocationId }, token);
+        var response = await CallAsync("pvsRedeemT2medServer", new { pairingCode = code, deviceKey, deviceId = previous?.DeviceId, previousInstallationId = previous?.LocationId }, token);
         // A result without deviceId means the code was not redeemed, and null is returned instead
         // of throwing.
         if (!response.TryGetProperty("deviceId", out var deviceId))
