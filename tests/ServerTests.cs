@@ -139,3 +139,20 @@ public sealed class ServerConfigurationTests
         Assert.Null(ServerLog.LastError());
     }
 }
+
+public sealed class MiveniaTests
+{
+    [Fact]
+    public void PairingAgainAtTheSameLocationKeepsTheDeviceAndACodeIsRedeemedOnce()
+    {
+        var device = Cloud.Pair();
+        var code = ServerConfiguration.NewKey(16);
+        Cloud.Approve(code, "client-1", device.LocationId);
+        var again = Mivenia.RedeemAsync(code, ServerConfiguration.NewKey(), device).GetAwaiter().GetResult()!;
+        Assert.Equal((device.DeviceId, device.LocationId), (again.DeviceId, again.LocationId));
+        var refused = Assert.Throws<MiveniaConnectionException>(() => Mivenia.RedeemAsync(code, ServerConfiguration.NewKey(), null).GetAwaiter().GetResult());
+        Assert.Equal("Mivenia meldet Status 409: Code wurde bereits eingelöst", refused.Message);
+        Assert.Equal(System.Net.HttpStatusCode.Forbidden, Assert.Throws<MiveniaConnectionException>(() => Mivenia.CheckAsync(device).GetAwaiter().GetResult()).Status);
+        Mivenia.CheckAsync(again).GetAwaiter().GetResult();
+    }
+}
