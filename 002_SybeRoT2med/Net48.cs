@@ -14,7 +14,7 @@ using Npgsql.Internal.Postgres;
 namespace System
 {
     /// <summary>A date without a time, counted in days since 0001-01-01 as in .NET.</summary>
-    public readonly struct DateOnly(int dayNumber) : IEquatable<DateOnly>
+    public readonly struct DateOnly(int dayNumber)
     {
         public int DayNumber { get; } = dayNumber;
 
@@ -34,12 +34,6 @@ namespace System
             => TryParseExact(s, format, provider, style, out var result) ? result : throw new FormatException("String '" + s + "' was not recognized as a valid DateOnly.");
 
         public string ToString(string? format, IFormatProvider? provider) => Date.ToString(format, provider);
-
-        public override string ToString() => Date.ToString("d", CultureInfo.CurrentCulture);
-
-        public bool Equals(DateOnly other) => DayNumber == other.DayNumber;
-        public override bool Equals(object? obj) => obj is DateOnly other && Equals(other);
-        public override int GetHashCode() => DayNumber;
     }
 }
 
