@@ -102,6 +102,32 @@ public sealed class SetupWindowPairingTests
     }
 
     [Fact]
+    public void OpeningTheLogHandsServerLogToTheDesktopsHandler()
+    {
+        // A handler first on PATH, in front of the real xdg-open, records what it was handed.
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "t2med-open")).FullName;
+        var handed = Path.Combine(folder, "handed");
+        File.Delete(handed);
+        File.WriteAllText(Path.Combine(folder, "xdg-open"), $"#!/bin/sh\nprintf '%s' \"$1\" > '{handed}.part' && mv '{handed}.part' '{handed}'\n");
+        System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(folder, "xdg-open"))!.WaitForExit();
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", folder + ":" + path);
+        try
+        {
+            using var window = new Window();
+            window.Click("Protokoll öffnen");
+            for (var waited = 0; !File.Exists(handed); waited += 100)
+            {
+                Assert.True(waited < 30_000, "nothing handed to xdg-open\n" + Place.Log());
+                Thread.Sleep(100);
+            }
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.Equal(ServerLog.FilePath, File.ReadAllText(handed));
+        Assert.DoesNotContain(" FEHLER ", Place.Log());
+    }
+
+    [Fact]
     public void TheStatusShowsDatabaseCloudServiceQueueAndLastError()
     {
         var configuration = new ServerConfiguration(Place.Database, Cloud.Pair());
