@@ -22,9 +22,11 @@ else
     Console.WriteLine($"Im Browser öffnen und Code {start["userCode"]} bestätigen: {start["verificationUrl"]}");
     while (flow.Poll() == null) Thread.Sleep(1000);
     session = new OAuthSession(flow, flow.TokenResult, "device", store);
-    session.Persist();
-    Console.WriteLine("Angemeldet, Anmeldung gespeichert.");
+    Console.WriteLine("Angemeldet.");
 }
+// Saved after a restore too: the server rotates the refresh token, and from here on each renewal saves the new one.
+session.Persist();
+Console.WriteLine("Anmeldung gespeichert.");
 
 var fhir = new FhirClient(T2medInstall.Url(), session.Flow.ApiKey, session.GetToken(), tokens: session);
 var found = fhir.Search("Muster", "", "", false);
