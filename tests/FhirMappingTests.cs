@@ -40,6 +40,10 @@ public sealed class FhirMappingTests
         Assert.Equal(new[] { "email:a@example.org", "phone:0170" }, merged["telecom"]!.AsArray().Select(t => (string)t!["system"]! + ":" + (string)t["value"]!).OrderBy(t => t));
         Assert.Contains(Fhir.Profile, merged["meta"]!["profile"]!.AsArray().Select(p => (string)p!));
         Assert.Equal("van Alt", (string)resource["name"]![0]!["family"]!);
+        // A cleared field and a patient without contacts leave no empty string and no empty array.
+        var cleared = Fhir.Merge(Parse("""{"resourceType":"Patient","address":[{"type":"physical","city":"Bonn"}]}"""), Parse("""{"firstName":"A","lastName":"B","city":""}"""));
+        Assert.False(cleared["address"]![0]!.AsObject().ContainsKey("city"));
+        Assert.False(cleared.ContainsKey("telecom"));
     }
 
     [Fact]

@@ -272,7 +272,8 @@ public sealed class FhirClient : IPatientSource
         using var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(15) };
         var req = new HttpRequestMessage(new HttpMethod(method), url);
         foreach (var kv in headers) req.Headers.TryAddWithoutValidation(kv.Key, kv.Value);
-        if (body != null) req.Content = new ByteArrayContent(body);
+        // Content-Type is a content header, which the request headers refuse, so it goes on the body.
+        if (body != null) { req.Content = new ByteArrayContent(body); req.Content.Headers.TryAddWithoutValidation("Content-Type", headers["Content-Type"]); }
         using var rsp = http.Send(req);
         var bytes = rsp.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
         // The size check runs only after the whole body has been read into memory, so it rejects a

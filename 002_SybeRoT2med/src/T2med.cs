@@ -279,8 +279,10 @@ public static class Fhir
                 if (!extension.Any(node => node != null)) address.Remove("_line");
                 if (line.Count == 0) address.Remove("line");
             }
+            // An empty field removes the member, since FHIR allows no empty strings.
             foreach (var key in structured)
-                if (fields.ContainsKey(key)) address[key] = Text(fields[key]);
+                if (Text(fields[key]).Length > 0) address[key] = Text(fields[key]);
+                else if (fields.ContainsKey(key)) address.Remove(key);
         }
         var telecom = next["telecom"] as JsonArray;
         if (telecom == null) { telecom = new JsonArray(); next["telecom"] = telecom; }
@@ -299,6 +301,8 @@ public static class Fhir
             }
             else if (value.Length > 0) telecom.Add(new JsonObject { ["system"] = system, ["use"] = use, ["value"] = value });
         }
+        // FHIR allows no empty array, so telecom is dropped when it holds no entry.
+        if (telecom.Count == 0) next.Remove("telecom");
         return next;
     }
 

@@ -204,9 +204,20 @@ fhir.MapGet("/Patient/{id}", (string id) =>
         return patients.TryGetValue(id, out var patient) ? Results.Json(patient, contentType: "application/fhir+json") : Outcome(404, "Patient nicht gefunden");
 });
 
+// FHIR JSON allows no empty strings and no empty arrays.
+static bool Empty(JsonNode? node) => node switch
+{
+    JsonArray array => array.Count == 0 || array.Any(Empty),
+    JsonObject item => item.Any(member => Empty(member.Value)),
+    JsonValue value => value.GetValueKind() == JsonValueKind.String && Text(value) == "",
+    _ => false,
+};
+
 // Stores the resource as the server's profile keeps it: telecom only with the uses it supports.
 IResult Store(HttpContext http, string id, JsonObject resource, int version, int status)
 {
+    if (!http.Request.HasJsonContentType()) return Outcome(415, "Content-Type muss FHIR-JSON sein");
+    if (Empty(resource)) return Outcome(400, "Leere Werte sind in FHIR nicht erlaubt");
     if (Text(resource["resourceType"]) != "Patient") return Outcome(400, "Nur Patient-Ressourcen");
     if (resource["birthDate"] is { } birth && !DateOnly.TryParseExact(Text(birth), "yyyy-MM-dd", out _)) return Outcome(400, "Ungültiges Geburtsdatum");
     if (resource["telecom"] is JsonArray telecom)
