@@ -9,6 +9,14 @@ public sealed class DeviceFlowTests
             Assert.Equal(400, Assert.Throws<FhirException>(() => new DeviceFlow(new Dictionary<string, string> { ["serverUrl"] = url, ["clientSecret"] = "s", ["apiKey"] = "k" })).Status);
         Assert.Equal(400, Assert.Throws<FhirException>(() => new DeviceFlow(new Dictionary<string, string> { ["clientSecret"] = "s" })).Status);
         Assert.Equal(DeviceFlow.DemoApiKey, new DeviceFlow(new Dictionary<string, string> { ["clientSecret"] = "s" }, demo: true).ApiKey);
+        T2medInstall.UrlOverride = () => "https://[::1]:16567/aps/fhir/api/r4";
+        try
+        {
+            var flow = new DeviceFlow(new Dictionary<string, string> { ["clientSecret"] = "s", ["apiKey"] = "k" });
+            flow.Transport = (_, _) => new JsonObject { ["device_code"] = "d", ["user_code"] = "U", ["verification_uri_complete"] = "https://[::1]:16596/oauth2/device?user_code=U", ["expires_in"] = 600 };
+            Assert.Equal("U", (string)flow.Start()["userCode"]!);
+        }
+        finally { T2medInstall.UrlOverride = null; }
     }
 
     [Fact]

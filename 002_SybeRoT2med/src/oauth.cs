@@ -54,9 +54,9 @@ public sealed class DeviceFlow : ITokenFlow
             || baseUri.Host != installedUri.Host
             || baseUri.Port != installedUri.Port)
             throw new FhirException("OAuth nur am installierten T2med-Server erlaubt.", 400);
-        // An IPv6 literal comes back from Uri.Host without brackets. It needs them again before a
-        // port can be appended, so "::1" becomes "[::1]".
-        string httpHost = baseUri.Host.Contains(':') ? "[" + baseUri.Host + "]" : baseUri.Host;
+        // An IPv6 literal comes back from Uri.DnsSafeHost without brackets. It needs them again
+        // before a port can be appended, so "::1" becomes "[::1]".
+        string httpHost = baseUri.DnsSafeHost.Contains(':') ? "[" + baseUri.DnsSafeHost + "]" : baseUri.Host;
         // The OAuth server always sits on port 16596 of the FHIR host, whatever port the FHIR URL
         // uses.
         _auth = "https://" + httpHost + ":16596";
