@@ -257,9 +257,10 @@ public sealed class FhirClient : IPatientSource
         {
             var trust = new X509Certificate2Collection();
             trust.ImportFromPem(File.ReadAllText(_caFile!));
-            handler.ServerCertificateCustomValidationCallback = (_, cert, chain, _) =>
+            // The CA file replaces only the trusted roots; the host name must still match the certificate.
+            handler.ServerCertificateCustomValidationCallback = (_, cert, chain, errors) =>
             {
-                if (cert == null) return false;
+                if (cert == null || (errors & System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch) != 0) return false;
                 using var custom = new X509Chain();
                 custom.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
                 custom.ChainPolicy.CustomTrustStore.AddRange(trust);

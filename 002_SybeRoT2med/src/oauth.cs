@@ -95,7 +95,8 @@ public sealed class DeviceFlow : ITokenFlow
         var handler = new HttpClientHandler() { UseProxy = false, AllowAutoRedirect = false };
         if (!string.IsNullOrEmpty(pin))
             handler.ServerCertificateCustomValidationCallback = (_, cert, _, _) => cert != null && TlsPin.Matches(cert.RawData, pin);
-        else if (!string.IsNullOrEmpty(testCa)) handler.ServerCertificateCustomValidationCallback = (_, cert, _, _) => cert != null && TrustsTestCa(cert, testCa);
+        else if (!string.IsNullOrEmpty(testCa)) handler.ServerCertificateCustomValidationCallback = (_, cert, _, errors) => cert != null
+            && (errors & System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch) == 0 && TrustsTestCa(cert, testCa);
         using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(15) };
         using var req = new HttpRequestMessage(HttpMethod.Post, _auth + path) { Content = new ByteArrayContent(body) };
         req.Headers.TryAddWithoutValidation("Authorization", _authorization);
