@@ -204,11 +204,12 @@ public sealed class LocalPatients : IPatientSource
             command.Parameters.AddWithValue("birth", DateOnly.ParseExact(birthdate, "yyyy-MM-dd",
                 CultureInfo.InvariantCulture, DateTimeStyles.None));
         }
-        // With no conditions every patient qualifies, bounded only by the limit. objectid ends the
-        // sort so equal names still page in a stable order.
+        // With no conditions every patient qualifies, bounded only by the limit. The sort uses the
+        // names as read, from the patient or its person row; objectid ends it so equal names still
+        // page in a stable order.
         command.CommandText = Select
             + (conditions.Count == 0 ? "" : " WHERE " + string.Join(" AND ", conditions))
-            + " ORDER BY p.namensdaten_nachname, p.namensdaten_vorname, p.objectid LIMIT @limit";
+            + " ORDER BY last_name, first_name, p.objectid LIMIT @limit";
         command.Parameters.AddWithValue("limit", limit);
         var result = new List<JsonObject>();
         using var reader = command.ExecuteReader();
