@@ -1,4 +1,6 @@
+using System.Security.AccessControl;
 using System.Security.Cryptography;
+using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
 using Npgsql;
@@ -40,7 +42,13 @@ internal sealed record ServerConfiguration(
         // The file is written to a temporary file, flushed to disk, and then moved over the old
         // one, so a crash never leaves a half-written settings file.
         var target = ConfigPath + ".tmp";
-        using (var stream = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.None))
+        // Only the service account and administrators may open the file, since any account on this
+        // computer could decrypt it with the LocalMachine key.
+        var security = new FileSecurity();
+        security.SetAccessRuleProtection(true, false);
+        foreach (var account in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
+            security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(account, null), FileSystemRights.FullControl, AccessControlType.Allow));
+        using (var stream = new FileStream(target, FileMode.Create, FileSystemRights.Write, FileShare.None, 4096, FileOptions.None, security))
         {
             stream.Write(Protect(JsonSerializer.SerializeToUtf8Bytes(this, Json)));
             stream.Flush(true);
