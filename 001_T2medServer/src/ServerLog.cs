@@ -60,7 +60,11 @@ internal static class ServerLog
             // FileShare.ReadWrite together with the range lock lets the window and the service
             // append to the same file without interleaving or trimming at the same time.
             using var file = new FileStream(FilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
-            file.Lock(0, long.MaxValue);
+            // Lock does not wait, so while the other process holds the range it is tried again for
+            // up to a second.
+            for (var attempt = 0; ; attempt++)
+                try { file.Lock(0, long.MaxValue); break; }
+                catch (IOException) when (attempt < 100) { Thread.Sleep(10); }
             try
             {
                 if (file.Length > MaxBytes)
