@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Security;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -260,7 +261,7 @@ public sealed class FhirClient : IPatientSource
             // The CA file replaces only the trusted roots; the host name must still match the certificate.
             handler.ServerCertificateCustomValidationCallback = (_, cert, chain, errors) =>
             {
-                if (cert == null || (errors & System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch) != 0) return false;
+                if (cert == null || (errors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0) return false;
                 using var custom = new X509Chain();
                 custom.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
                 custom.ChainPolicy.CustomTrustStore.AddRange(trust);

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -96,7 +97,7 @@ public sealed class DeviceFlow : ITokenFlow
         if (!string.IsNullOrEmpty(pin))
             handler.ServerCertificateCustomValidationCallback = (_, cert, _, _) => cert != null && TlsPin.Matches(cert.RawData, pin);
         else if (!string.IsNullOrEmpty(testCa)) handler.ServerCertificateCustomValidationCallback = (_, cert, _, errors) => cert != null
-            && (errors & System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch) == 0 && TrustsTestCa(cert, testCa);
+            && (errors & SslPolicyErrors.RemoteCertificateNameMismatch) == 0 && TrustsTestCa(cert, testCa);
         using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(15) };
         using var req = new HttpRequestMessage(HttpMethod.Post, _auth + path) { Content = new ByteArrayContent(body) };
         req.Headers.TryAddWithoutValidation("Authorization", _authorization);
