@@ -1,8 +1,6 @@
 // To customize application configuration such as set high DPI settings or default font,
 // see https://aka.ms/applicationconfiguration.
 
-using System.Windows.Forms;
-
 /// <summary>
 /// Runs before any form is created, since visual style and text rendering defaults must be set
 /// first.

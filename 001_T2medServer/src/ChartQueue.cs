@@ -1,10 +1,6 @@
 using Microsoft.Data.Sqlite;
 using SybeRo.T2med;
-using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace T2medServer;
 

@@ -1,9 +1,4 @@
-using System;
 using System.Net;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace T2medServer;
 

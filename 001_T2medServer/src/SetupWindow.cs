@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.ServiceProcess;
 using Npgsql;
-using SybeRo.T2med;
 
 namespace T2medServer;
 

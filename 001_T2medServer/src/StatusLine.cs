@@ -1,6 +1,3 @@
-using System.Drawing;
-using System.Windows.Forms;
-
 namespace T2medServer;
 
 /// <summary>Ett statusrad med en färgad bock/kryss före.</summary>

@@ -1,7 +1,5 @@
-using System.Net;
 using System.Net.Security;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Security.Cryptography;
