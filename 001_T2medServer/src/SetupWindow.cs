@@ -206,7 +206,7 @@ internal sealed class SetupWindow : Form
         if (MessageBox.Show(this, "Die lokale Kopplung wird gelöst und der Abgleich pausiert. Anschließend kannst du einen anderen Mivenia-Standort koppeln.", "Mivenia-Standort wechseln", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;
         // The service is stopped before the configuration changes, so it no longer syncs to the
         // old location. The wait allows up to 55 seconds.
-        await Task.Run(() => { using var controller = new ServiceController("MiveniaT2med"); if (controller.Status is not (ServiceControllerStatus.Stopped or ServiceControllerStatus.StopPending)) controller.Stop(); controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(55)); });
+        await Task.Run(() => { using var controller = new ServiceController(ServerConfiguration.ServiceName); if (controller.Status is not (ServiceControllerStatus.Stopped or ServiceControllerStatus.StopPending)) controller.Stop(); controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(55)); });
         Save(configuration.DetachForSiteChange()); ServerLog.Write("Kopplung gelöst, Abgleich pausiert");
         // DetachForSiteChange may keep an existing code, so the message depends on the
         // configuration after saving.
@@ -236,12 +236,12 @@ internal sealed class SetupWindow : Form
     }
 
     private async Task StartServiceButtonAsync() { var started = await StartServiceAsync(); ServerLog.Write(started ? "Windows-Dienst gestartet" : "Windows-Dienst läuft bereits"); Notice(true, started ? "Dienst gestartet." : "Dienst läuft bereits."); await StatusAsync(); }
-    private async Task StopServiceButtonAsync() { await Task.Run(() => { using var controller = new ServiceController("MiveniaT2med"); if (controller.Status is not (ServiceControllerStatus.Stopped or ServiceControllerStatus.StopPending)) controller.Stop(); controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(55)); }); ServerLog.Write("Windows-Dienst gestoppt"); Notice(null, "Dienst gestoppt."); await StatusAsync(); }
+    private async Task StopServiceButtonAsync() { await Task.Run(() => { using var controller = new ServiceController(ServerConfiguration.ServiceName); if (controller.Status is not (ServiceControllerStatus.Stopped or ServiceControllerStatus.StopPending)) controller.Stop(); controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(55)); }); ServerLog.Write("Windows-Dienst gestoppt"); Notice(null, "Dienst gestoppt."); await StatusAsync(); }
     private Task OpenLogAsync() { ServerLog.Write("Protokoll geöffnet"); Process.Start(new ProcessStartInfo(ServerLog.FilePath) { UseShellExecute = true }); return Task.CompletedTask; }
 
     private static Task<bool> StartServiceAsync() => Task.Run(() =>
     {
-        using var controller = new ServiceController("MiveniaT2med");
+        using var controller = new ServiceController(ServerConfiguration.ServiceName);
         var wasStopped = controller.Status == ServiceControllerStatus.Stopped;
         if (wasStopped) controller.Start();
         // Waits for Running even when the service was already starting. It returns true only if
@@ -271,7 +271,7 @@ internal sealed class SetupWindow : Form
         else miveniaStatus.Set(null, "Noch nicht gekoppelt");
         try
         {
-            using var controller = new ServiceController("MiveniaT2med");
+            using var controller = new ServiceController(ServerConfiguration.ServiceName);
             // Green means running, red means stopped, and pending states are neutral.
             serviceStatus.Set(controller.Status == ServiceControllerStatus.Running ? true : controller.Status == ServiceControllerStatus.Stopped ? false : null, ServiceText(controller.Status));
         }
