@@ -44,7 +44,7 @@ public sealed class FhirClient : IPatientSource
         if (context)
         {
             if (string.IsNullOrEmpty(ContextId)) throw new FhirException("T2MED_CONTEXT_ID fehlt.", 409);
-            query = new() { ["identifier"] = $"https://fhir.t2med.de/identifier/kontext|{ContextId}" };
+            query = new() { ["identifier"] = $"{Fhir.ContextSystem}|{ContextId}" };
         }
         else
         {
@@ -100,7 +100,7 @@ public sealed class FhirClient : IPatientSource
         if (ContextId.Length > 0)
             payload["identifier"] = new JsonArray(new JsonObject
             {
-                ["system"] = "https://fhir.t2med.de/identifier/kontext",
+                ["system"] = Fhir.ContextSystem,
                 ["value"] = ContextId
             });
         return RequestWrite("POST", "Patient", payload, null);
@@ -187,7 +187,7 @@ public sealed class FhirClient : IPatientSource
             ["Accept"] = "application/fhir+json",
             ["X-API-Key"] = _apiKey,
             ["Authorization"] = "Bearer " + token,
-            ["X-FHIR-Profile"] = "https://fhir.t2med.de/StructureDefinition/FhirApiPatient|1.0.0",
+            ["X-FHIR-Profile"] = Fhir.Profile,
         };
         byte[]? content = null;
         if (body != null)
