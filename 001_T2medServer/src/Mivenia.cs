@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace T2medServer;
 
@@ -39,7 +40,7 @@ internal static class Mivenia
     /// <summary>
     /// Missing or null fields are sent as empty strings, so the cloud always receives every key.
     /// </summary>
-    public static Task<JsonElement> ImportAsync(CloudDevice device, System.Text.Json.Nodes.JsonObject row, string eventId, CancellationToken token)
+    public static Task<JsonElement> ImportAsync(CloudDevice device, JsonObject row, string eventId, CancellationToken token)
     {
         string Field(string name) => row[name]?.GetValue<string>() ?? "";
         var patient = new
@@ -60,7 +61,7 @@ internal static class Mivenia
             deviceKey = device.DeviceKey,
             mode = "open",
             patients = new[] { patient },
-            contentDigest = ServerConfiguration.Hash(eventId + System.Text.Json.JsonSerializer.Serialize(patient))
+            contentDigest = ServerConfiguration.Hash(eventId + JsonSerializer.Serialize(patient))
         }, token);
     }
 

@@ -9,12 +9,12 @@ internal sealed class ServerHost
     // relying on this computer's clock and prevents a gap at the scan boundary.
     private static readonly TimeSpan HistoryOverlap = TimeSpan.FromMinutes(5);
     private const int HistoryPageSize = 100;
+    private readonly ChartQueue queue = new(null);
+
     /// <summary>
     /// The loop re-reads the settings every second, so changes made in setup take effect without
     /// restarting the service.
     /// </summary>
-    private readonly ChartQueue queue = new(null);
-
     public async Task RunAsync(CancellationToken token)
     {
         var nextRead = DateTimeOffset.MinValue;
