@@ -43,7 +43,7 @@ public static class T2medInstall {
                 && url.Scheme == "https" && !string.IsNullOrEmpty(url.Host) && string.IsNullOrEmpty(url.UserInfo))
                 return "https://" + url.Host + (url.IsDefaultPort ? "" : ":" + url.Port) + "/aps/fhir/api/r4";
         }
-        catch (Exception e) when (e is IOException or KeyNotFoundException or System.Text.Json.JsonException or InvalidOperationException)
+        catch (Exception e) when (e is IOException or KeyNotFoundException or JsonException or InvalidOperationException)
         {
             // Nothing configured here: this machine is no T2med client.
         }
@@ -83,7 +83,7 @@ public static class T2medInstall {
                         stored.Add(pin);
                 }
             }
-            catch (Exception e) when (e is IOException or KeyNotFoundException or System.Text.Json.JsonException or FormatException or InvalidOperationException)
+            catch (Exception e) when (e is IOException or KeyNotFoundException or JsonException or FormatException or InvalidOperationException)
             {
                 // Unreadable: it decides for no host.
             }
@@ -120,7 +120,7 @@ public static class T2medInstall {
             // e.g. 64 characters for 32 hash bytes.
             return cert == null ? null : Convert.ToHexString(SHA256.HashData(cert.RawData)).ToLowerInvariant();
         }
-        catch (Exception e) when (e is IOException or System.Security.Cryptography.CryptographicException or InvalidOperationException)
+        catch (Exception e) when (e is IOException or CryptographicException or InvalidOperationException)
         {
             return null;
         }
