@@ -1,6 +1,6 @@
 namespace T2medServer;
 
-/// <summary>Ett statusrad med en färgad bock/kryss före.</summary>
+/// <summary>Eine Statuszeile mit farbigem Haken oder Kreuz davor.</summary>
 internal sealed class StatusLine : FlowLayoutPanel
 {
     private readonly Label mark = new Label
