@@ -255,10 +255,10 @@ internal sealed class ChartQueue {
         command.Parameters.AddWithValue("$scope", scope ?? (object)DBNull.Value);
         using SqliteDataReader reader = command.ExecuteReader();
         reader.Read();
-        DateTime? lastSync = reader.IsDBNull(0) ? null : Utc(reader.GetInt64(0));
-        DateTime? lastChart = reader.IsDBNull(1) ? null : DateTimeOffset.FromUnixTimeSeconds(
+        DateTime? scan = reader.IsDBNull(0) ? null : Utc(reader.GetInt64(0));
+        DateTime? import = reader.IsDBNull(1) ? null : DateTimeOffset.FromUnixTimeSeconds(
             reader.GetInt64(1)).UtcDateTime;
-        return (lastSync, lastChart, reader.GetInt64(2), reader.GetInt64(3));
+        return (scan, import, reader.GetInt64(2), reader.GetInt64(3));
     }
 
     /// <summary>
